@@ -506,7 +506,7 @@ namespace Solletro.Licensing
             };
         }
 
-        private static string MaskLicenseKey(string licenseKey)
+        internal static string MaskLicenseKey(string licenseKey)
         {
             if (string.IsNullOrWhiteSpace(licenseKey))
             {

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+// Several tests change process-wide state (culture, static fields, the add-in's log and AppData).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ViewRanger.Tests
+{
+    internal static class TestSupport
+    {
+        private static readonly Lazy<string> IsolatedAppData = new Lazy<string>(() =>
+        {
+            string path = NewTempDirectory();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", path);
+            return path;
+        });
+
+        /// <summary>Points LocalApplicationData at a fresh folder for the rest of the test run (Mono reads XDG_DATA_HOME).</summary>
+        public static string IsolateAppData() => IsolatedAppData.Value;
+
+        public static string NewTempDirectory()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "viewranger-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
