@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Autodesk.Revit.DB;
 using Xunit;
 
 // Several tests change process-wide state (culture, static fields, the add-in's log and AppData).
@@ -35,6 +36,34 @@ namespace ViewRanger.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>A plan view range whose four planes are all offsets from one level.</summary>
+        public static PlanViewRange Range(Level level, double top, double cut, double bottom, double viewDepth)
+        {
+            PlanViewRange range = new PlanViewRange();
+            foreach (PlanViewPlane plane in Enum.GetValues(typeof(PlanViewPlane)))
+            {
+                range.SetLevelId(plane, level.Id);
+            }
+
+            range.SetOffset(PlanViewPlane.TopClipPlane, top);
+            range.SetOffset(PlanViewPlane.CutPlane, cut);
+            range.SetOffset(PlanViewPlane.BottomClipPlane, bottom);
+            range.SetOffset(PlanViewPlane.ViewDepthPlane, viewDepth);
+            return range;
+        }
+
+        public static double[] Offsets(ViewPlan view)
+        {
+            PlanViewRange range = view.GetViewRange();
+            return new[]
+            {
+                range.GetOffset(PlanViewPlane.TopClipPlane),
+                range.GetOffset(PlanViewPlane.CutPlane),
+                range.GetOffset(PlanViewPlane.BottomClipPlane),
+                range.GetOffset(PlanViewPlane.ViewDepthPlane)
+            };
         }
     }
 }

@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
 using Solletro.Licensing;
 using Solletro.Logging;
 using ViewRanger.Licensing;
@@ -403,10 +401,9 @@ namespace ViewRanger
         {
             try
             {
-                ViewRangerSettingsStorage settings = new ViewRangerSettingsStorage
-                {
-                    SavedLanguage = TextLibrary.SelectedLanguage,
-                };
+                ViewRangerSettingsStorage settings = new ViewRangerSettingsStorage();
+                settings.Load(UserAppDataPath);
+                settings.SavedLanguage = TextLibrary.SelectedLanguage;
 
                 settings.Save(UserAppDataPath);
             }

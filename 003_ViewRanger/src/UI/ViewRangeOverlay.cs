@@ -433,7 +433,7 @@ namespace ViewRanger.UI;
             try
             {
                 plane.ValueBox.Text = _lengthUnits != null
-                    ? _lengthUnits.FormatLength(elevation, withUnitSuffix: true)
+                    ? _lengthUnits.FormatLength(elevation, forEditing: true)
                     : elevation.ToString("F4", CultureInfo.CurrentCulture);
             }
             finally
@@ -787,7 +787,7 @@ namespace ViewRanger.UI;
         {
             if (_lengthUnits != null)
             {
-                return _lengthUnits.FormatLength(elevationFeet, withUnitSuffix: false);
+                return _lengthUnits.FormatLength(elevationFeet, forEditing: false);
             }
 
             return elevationFeet.ToString("0.##", CultureInfo.CurrentCulture);

@@ -4,7 +4,6 @@
  * so values outside the window land on an overlay edge.
  */
 using Autodesk.Revit.DB;
-using SolletroVer26R1.ViewRanger;
 
 namespace ViewRanger.UI;
 
