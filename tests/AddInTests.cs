@@ -14,7 +14,7 @@ namespace ViewRanger.Tests
 {
     public class AddInTests
     {
-        private readonly string _appData = TestSupport.IsolateAppData();
+        private readonly string _appData = TestSupport.AppData;
 
         [Fact]
         public void StartupLogsToLocalAppDataKeepingFiveFilesAndInitialisesLicensing()

@@ -2,25 +2,34 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Xunit;
 
 // Several tests change process-wide state (culture, static fields, the add-in's log and AppData).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
 namespace ViewRanger.Tests
 {
     internal static class TestSupport
     {
-        private static readonly Lazy<string> IsolatedAppData = new Lazy<string>(() =>
-        {
-            string path = NewTempDirectory();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", path);
-            return path;
-        });
+        /// <summary>LocalApplicationData for the whole test run: a fresh folder (Mono reads XDG_DATA_HOME).</summary>
+        public static string AppData { get; private set; }
 
-        /// <summary>Points LocalApplicationData at a fresh folder for the rest of the test run (Mono reads XDG_DATA_HOME).</summary>
-        public static string IsolateAppData() => IsolatedAppData.Value;
+        [ModuleInitializer]
+        internal static void IsolateAppData()
+        {
+            AppData = NewTempDirectory();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
+        }
 
         public static string NewTempDirectory()
         {
