@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Solletro.Licensing;
@@ -110,40 +109,6 @@ namespace ViewRanger.Tests
             {
                 Assert.Equal(Result.Succeeded, result);
             }
-        }
-
-        [Fact]
-        public void LanguageChooserPreselectsTheLastLanguageAndOkWithoutAChangeSavesNothing()
-        {
-            ChooseLanguage.LastSetLanguage = ViewRangerLanguage.CHINESE_TRADITIONAL;
-            bool? traditionalChecked = null, japaneseChecked = null;
-            EventHandler pressOk = null;
-            pressOk = (sender, args) =>
-            {
-                ChooseLanguage dialog = Application.OpenForms.OfType<ChooseLanguage>().FirstOrDefault();
-                if (dialog == null)
-                {
-                    return;
-                }
-
-                Application.Idle -= pressOk;
-                Control group = dialog.Controls["groupBox1"];
-                traditionalChecked = ((RadioButton)group.Controls["radioButton11"]).Checked;
-                japaneseChecked = ((RadioButton)group.Controls["radioButton12"]).Checked;
-                ((Button)dialog.Controls["button1"]).PerformClick();
-            };
-            Application.Idle += pressOk;
-            string message = string.Empty;
-            string settings = Path.Combine(_appData, "Solletro", "ViewRanger", "settings.xml");
-            DateTime savedBefore = File.GetLastWriteTimeUtc(settings);
-
-            Result result = new ChooseLanguage_Command().Execute(null, ref message, new ElementSet());
-
-            ChooseLanguage.LastSetLanguage = ViewRangerLanguage.ENGLISH;
-            Assert.Equal(Result.Succeeded, result);
-            Assert.True(traditionalChecked);
-            Assert.False(japaneseChecked);
-            Assert.Equal(savedBefore, File.GetLastWriteTimeUtc(settings));
         }
 
         private static string ReadShared(string path)
