@@ -117,8 +117,8 @@ namespace Autodesk.Revit.UI
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
-            RibbonPanel panel = new RibbonPanel(panelName);
             GetRibbonPanels(tabName);
+            RibbonPanel panel = new RibbonPanel(panelName);
             _tabs[tabName].Add(panel);
             return panel;
         }
@@ -151,13 +151,10 @@ namespace Autodesk.Revit.UI
     {
         protected RibbonItemData(string name, string text)
         {
-            Name = name;
             Text = text;
         }
 
-        public string Name { get; }
-
-        public string Text { get; set; }
+        public string Text { get; }
 
         public string ToolTip { get; set; }
 
@@ -165,9 +162,9 @@ namespace Autodesk.Revit.UI
 
         public object Image { get; set; }
 
-        public ContextualHelp ContextualHelp { get; private set; }
-
-        public void SetContextualHelp(ContextualHelp contextualHelp) => ContextualHelp = contextualHelp;
+        public void SetContextualHelp(ContextualHelp contextualHelp)
+        {
+        }
     }
 
     public class PushButtonData : RibbonItemData
@@ -175,11 +172,8 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className)
             : base(name, text)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
-
-        public string AssemblyName { get; }
 
         public string ClassName { get; }
     }
@@ -196,12 +190,9 @@ namespace Autodesk.Revit.UI
     {
         internal RibbonItem(RibbonItemData itemData)
         {
-            Name = itemData.Name;
             ItemText = itemData.Text;
             ToolTip = itemData.ToolTip;
         }
-
-        public string Name { get; }
 
         public string ItemText { get; set; }
 
@@ -213,11 +204,8 @@ namespace Autodesk.Revit.UI
         internal PushButton(PushButtonData pushButtonData)
             : base(pushButtonData)
         {
-            AssemblyName = pushButtonData.AssemblyName;
             ClassName = pushButtonData.ClassName;
         }
-
-        public string AssemblyName { get; }
 
         public string ClassName { get; }
     }
@@ -252,13 +240,7 @@ namespace Autodesk.Revit.UI
     {
         public ContextualHelp(ContextualHelpType helpType, string helpPath)
         {
-            HelpType = helpType;
-            HelpPath = helpPath;
         }
-
-        public ContextualHelpType HelpType { get; }
-
-        public string HelpPath { get; }
     }
 
     public static class TaskDialog
