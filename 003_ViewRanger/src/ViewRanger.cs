@@ -110,6 +110,7 @@ namespace ViewRanger
         {
             _appPath = System.IO.Path.GetDirectoryName(typeof(ViewRanger).Assembly.Location);
             _appDll = System.IO.Path.Combine(_appPath, "ViewRanger.dll");
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveAssemblyBesideAddIn;
 
             InitializeLogging();
             if (!EnsureEulaAccepted())
@@ -127,6 +128,16 @@ namespace ViewRanger
             LoadSavedLanguage();
 
             return returnResult;
+        }
+
+        /// <summary>
+        /// Loads an assembly that ships beside ViewRanger.dll (such as System.Resources.Extensions),
+        /// which the host, having loaded the add-in from its own folder, does not look for there.
+        /// </summary>
+        private static System.Reflection.Assembly ResolveAssemblyBesideAddIn(object sender, ResolveEventArgs args)
+        {
+            string assemblyPath = Path.Combine(_appPath, new System.Reflection.AssemblyName(args.Name).Name + ".dll");
+            return File.Exists(assemblyPath) ? System.Reflection.Assembly.LoadFrom(assemblyPath) : null;
         }
 
         #region Logging
