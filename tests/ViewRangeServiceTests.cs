@@ -66,12 +66,38 @@ namespace ViewRanger.Tests
         }
 
         [Fact]
-        public void LeavesAViewWhoseShiftedRangeIsInvalidUnchangedWithItsReason()
+        public void ASpecialLevelAssociationIsReadFromThatLevelAndKept()
         {
-            int updated = Apply(new ViewRangeDelta { CutDelta = 5 }, out IList<string> failures, _plan1, _plan2);
+            PlanViewRange range = TestSupport.Range(_level2, 8, 4, 0, 2);
+            range.SetLevelId(PlanViewPlane.ViewDepthPlane, PlanViewRange.LevelBelow);
+            ViewPlan below = _doc.AddViewPlan("Below", ViewType.FloorPlan, _level2, range);
+            range = TestSupport.Range(_level1, -1, 4, 0, 0);
+            range.SetLevelId(PlanViewPlane.TopClipPlane, PlanViewRange.LevelAbove);
+            range.SetLevelId(PlanViewPlane.ViewDepthPlane, PlanViewRange.Unlimited);
+            ViewPlan above = _doc.AddViewPlan("Above", ViewType.FloorPlan, _level1, range);
+
+            Assert.Equal(2.0, _service.ReadViewRange(_doc, below).ViewDepth.AbsoluteElevation);
+            Assert.Equal(9.0, _service.ReadViewRange(_doc, above).Top.AbsoluteElevation);
+            Assert.Equal(1, Apply(new ViewRangeDelta { TopDelta = 0.5, ViewDepthDelta = -1 }, out _, above));
+            Assert.Equal(new[] { -0.5, 4, 0, -1 }, TestSupport.Offsets(above));
+            Assert.Equal(PlanViewRange.LevelAbove, above.GetViewRange().GetLevelId(PlanViewPlane.TopClipPlane));
+            Assert.Equal(PlanViewRange.Unlimited, above.GetViewRange().GetLevelId(PlanViewPlane.ViewDepthPlane));
+        }
+
+        [Fact]
+        public void LeavesEachViewItCannotChangeUnchangedWithItsReason()
+        {
+            ViewPlan template = _doc.AddViewPlan("Plan Template", ViewType.FloorPlan, _level1, TestSupport.Range(_level1, 12, 4, 0, 0), isTemplate: true);
+            ViewPlan locked = _doc.AddViewPlan("Locked", ViewType.FloorPlan, _level1, TestSupport.Range(_level1, 12, 4, 0, 0), viewTemplate: template);
+
+            int updated = Apply(new ViewRangeDelta { CutDelta = 5 }, out IList<string> failures, _plan1, locked, _plan2);
 
             Assert.Equal(1, updated);
-            Assert.Equal(new[] { "Level 1: The top plane must be at or above the cut plane." }, failures);
+            Assert.Equal(new[]
+            {
+                "Level 1: The top plane must be at or above the cut plane.",
+                "Locked: The view range is controlled by the view template 'Plan Template'."
+            }, failures);
             Assert.Equal(new[] { 8.0, 4, 0, 0 }, TestSupport.Offsets(_plan1));
             Assert.Equal(9.0, TestSupport.Offsets(_plan2)[1]);
         }

@@ -74,6 +74,9 @@ namespace Autodesk.Revit.DB
     {
         internal PlanViewRange ViewRange;
 
+        /// <summary>The view's template; here a template always controls the view range.</summary>
+        internal ViewPlan ViewTemplate;
+
         public Level GenLevel { get; internal set; }
 
         public PlanViewRange GetViewRange() => ViewRange.Copy();
@@ -83,6 +86,11 @@ namespace Autodesk.Revit.DB
             if (!Document.IsModifiable)
             {
                 throw new InvalidOperationException("The document can't be modified outside an open transaction.");
+            }
+
+            if (ViewTemplate != null)
+            {
+                throw new InvalidOperationException("The view range is controlled by the view template '" + ViewTemplate.Name + "'.");
             }
 
             ViewRange = newViewRange.Copy();
@@ -99,6 +107,13 @@ namespace Autodesk.Revit.DB
 
     public class PlanViewRange
     {
+        /// <summary>Special associations, which name no level element.</summary>
+        public static ElementId LevelAbove { get; } = new ElementId(-3);
+
+        public static ElementId LevelBelow { get; } = new ElementId(-4);
+
+        public static ElementId Unlimited { get; } = new ElementId(-5);
+
         private ElementId[] _levelIds = Enumerable.Repeat(ElementId.InvalidElementId, 4).ToArray();
         private double[] _offsets = new double[4];
 
@@ -145,8 +160,10 @@ namespace Autodesk.Revit.DB
         public Level AddLevel(string name, double elevation) =>
             Add(new Level { Name = name, ProjectElevation = elevation });
 
-        public ViewPlan AddViewPlan(string name, ViewType viewType, Level level, PlanViewRange viewRange, bool isTemplate = false) =>
-            Add(new ViewPlan { Name = name, ViewType = viewType, GenLevel = level, ViewRange = viewRange.Copy(), IsTemplate = isTemplate });
+        public ViewPlan AddViewPlan(string name, ViewType viewType, Level level, PlanViewRange viewRange, bool isTemplate = false,
+                                    ViewPlan viewTemplate = null) =>
+            Add(new ViewPlan { Name = name, ViewType = viewType, GenLevel = level, ViewRange = viewRange.Copy(), IsTemplate = isTemplate,
+                               ViewTemplate = viewTemplate });
 
         private T Add<T>(T element) where T : Element
         {

@@ -66,8 +66,9 @@ namespace ViewRanger.ViewRange
 
         /// <summary>
         /// Shifts the view range of many views by one shared delta, one shared transaction.
-        /// Views whose range cannot be read or whose edited range would be <i>inconsistent</i> are
-        /// collected in <paramref name="failures"/> instead of failing the whole batch.
+        /// Views whose range cannot be read, whose edited range would be <i>inconsistent</i>, that no
+        /// plane delta moves or that refuse the write are collected in <paramref name="failures"/>
+        /// instead of failing the whole batch.
         /// </summary>
         /// <returns>The number of views updated.</returns>
         public int ApplyViewRangeDeltaToMany(Document doc, IEnumerable<ViewPlan> targetViews,
@@ -102,10 +103,18 @@ namespace ViewRanger.ViewRange
 
                 foreach (ViewPlan viewPlan in views)
                 {
-                    if (ApplyDeltaToView(doc, viewPlan, delta, out string reason))
-                        updated++;
-                    else
-                        failures.Add($"{viewPlan.Name}: {reason}");
+                    try
+                    {
+                        if (ApplyDeltaToView(doc, viewPlan, delta, out string reason))
+                            updated++;
+                        else
+                            failures.Add($"{viewPlan.Name}: {reason}");
+                    }
+                    catch (Exception ex)
+                    {
+                        // e.g. a view range locked by the view's template: that view alone fails.
+                        failures.Add($"{viewPlan.Name}: {ex.Message}");
+                    }
                 }
 
                 if (updated > 0)
@@ -127,8 +136,8 @@ namespace ViewRanger.ViewRange
 
         /// <summary>
         /// Reads, shifts, validates and writes one view. Returns <c>false</c> (with the reason) when
-        /// the view range cannot be read or the shifted range would be inconsistent — the view is
-        /// then left exactly as it was.
+        /// the view range cannot be read, the shifted range would be inconsistent or no plane moves —
+        /// the view is then left exactly as it was.
         /// </summary>
         private bool ApplyDeltaToView(Document doc, ViewPlan viewPlan, ViewRangeDelta delta, out string failureReason)
         {
@@ -171,6 +180,8 @@ namespace ViewRanger.ViewRange
             if (!topChanged && !cutChanged && !bottomChanged && !viewDepthChanged)
             {
                 ViewRangerLog.Debug($"{LogPrefix} '{viewPlan.Name}' unchanged (all plane deltas within tolerance).");
+                failureReason = "All plane deltas are within tolerance; the view is unchanged.";
+                return false;
             }
 
             PlanViewRange planViewRange = viewPlan.GetViewRange();
@@ -336,7 +347,9 @@ namespace ViewRanger.ViewRange
 
         /// <summary>
         /// Writes an edited plane back as offset-from-level: the level already associated with the
-        /// plane is used, falling back to the view's own level; without either only the offset is set.
+        /// plane is used, falling back to the view's own level when the plane has no association; with
+        /// a special association (level above, level below, unlimited) or no level at all only the
+        /// offset is set.
         /// </summary>
         private void WritePlane(PlanViewRange planViewRange, ViewPlan viewPlan, PlanViewPlane plane,
                                 PlaneEdit planeEdit)
@@ -344,7 +357,7 @@ namespace ViewRanger.ViewRange
             ElementId desiredLevelId = planeEdit.LevelId;
             Level level = viewPlan.Document.GetElement(desiredLevelId) as Level;
 
-            if (level == null)
+            if (level == null && desiredLevelId == ElementId.InvalidElementId)
             {
                 level = viewPlan.GenLevel;
                 if (level != null)
@@ -377,7 +390,15 @@ namespace ViewRanger.ViewRange
                 return level.ProjectElevation;
 
             if (viewPlan.GenLevel != null)
-                return viewPlan.GenLevel.ProjectElevation;
+            {
+                double ownElevation = viewPlan.GenLevel.ProjectElevation;
+                if (levelId == PlanViewRange.LevelAbove)
+                    return GetNextLevelElevationAbove(doc, ownElevation) ?? ownElevation;
+                if (levelId == PlanViewRange.LevelBelow)
+                    return GetLevels(doc).LastOrDefault(candidate => candidate.ProjectElevation < ownElevation - 1e-6)?.ProjectElevation
+                           ?? ownElevation;
+                return ownElevation;
+            }
 
             return 0.0;
         }
