@@ -75,7 +75,7 @@ namespace ViewRanger.UI
             ApplyLocalizedText();
             _overlay.SetSnapIncrement(GetSelectedIncrementFeet());
             PublishLevelReferences();
-            LoadView(initialView);
+            LoadView(initialView ?? (SourceViewCombo.SelectedItem as SourceViewItem)?.View);
             ApplySavedWindowBounds();
 
             ViewRangerLog.Normal(
