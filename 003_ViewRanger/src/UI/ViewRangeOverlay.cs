@@ -394,6 +394,15 @@ namespace ViewRanger.UI;
             }
 
             PlaneVisual plane = _planes[kind];
+            string shownText = _lengthUnits != null
+                ? _lengthUnits.FormatLength(plane.Elevation, forEditing: true)
+                : plane.Elevation.ToString("F4", CultureInfo.CurrentCulture);
+            if (box.Text == shownText)
+            {
+                // Unedited: re-parsing the rounded text would move the plane.
+                return;
+            }
+
             double elevation;
             if (!TryParseElevation(box.Text, out elevation))
             {
