@@ -41,33 +41,33 @@ public class ChooseLanguage : Form
 
 	private IContainer components;
 
-	private RadioButton radioButton1;
+	private RadioButton radioButtonEnglish;
 
-	private RadioButton radioButton2;
+	private RadioButton radioButtonHungarian;
 
-	private Button button1;
+	private Button buttonOK;
 
-	private GroupBox groupBox1;
+	private GroupBox groupBoxLanguages;
 
-	private RadioButton radioButton3;
+	private RadioButton radioButtonUkrainian;
 
-	private RadioButton radioButton9;
+	private RadioButton radioButtonItalian;
 
-	private RadioButton radioButton8;
+	private RadioButton radioButtonChineseMandarin;
 
-	private RadioButton radioButton7;
+	private RadioButton radioButtonSpanish;
 
-	private RadioButton radioButton6;
+	private RadioButton radioButtonRussian;
 
-	private RadioButton radioButton5;
+	private RadioButton radioButtonGerman;
 
-	private RadioButton radioButton4;
+	private RadioButton radioButtonFrench;
 
-	private RadioButton radioButton10;
+	private RadioButton radioButtonBelarusian;
 
-	private RadioButton radioButton12;
+	private RadioButton radioButtonJapanese;
 
-	private RadioButton radioButton11;
+	private RadioButton radioButtonChineseTraditional;
 
 	public ChooseLanguage()
 	{
@@ -78,42 +78,42 @@ public class ChooseLanguage : Form
 		switch (LastSetLanguage)
 		{
 		case ViewRangerLanguage.ENGLISH:
-			radioButton1.Checked = true;
+			radioButtonEnglish.Checked = true;
 			break;
 		case ViewRangerLanguage.HUNGARIAN:
-			radioButton2.Checked = true;
+			radioButtonHungarian.Checked = true;
 			break;
 		case ViewRangerLanguage.UKRAINIAN:
-			radioButton3.Checked = true;
+			radioButtonUkrainian.Checked = true;
 			break;
 		case ViewRangerLanguage.FRENCH:
-			radioButton4.Checked = true;
+			radioButtonFrench.Checked = true;
 			break;
 		case ViewRangerLanguage.GERMAN:
-			radioButton5.Checked = true;
+			radioButtonGerman.Checked = true;
 			break;
 		case ViewRangerLanguage.RUSSIAN:
-			radioButton6.Checked = true;
+			radioButtonRussian.Checked = true;
 			break;
 		case ViewRangerLanguage.SPANISH:
-			radioButton7.Checked = true;
+			radioButtonSpanish.Checked = true;
 			break;
 		case ViewRangerLanguage.CHINESE_MANDARIN:
-			radioButton8.Checked = true;
+			radioButtonChineseMandarin.Checked = true;
 			break;
 		case ViewRangerLanguage.ITALIAN:
-			radioButton9.Checked = true;
+			radioButtonItalian.Checked = true;
 			break;
 		case ViewRangerLanguage.BELARUSIAN:
-			radioButton10.Checked = true;
+			radioButtonBelarusian.Checked = true;
 			break;
 		case ViewRangerLanguage.JAPANESE:
-			// Button numbers do not follow language order: radioButton12 is Japanese and
+			// The resource names do not follow language order: radioButton12 is Japanese and
 			// radioButton11 is Traditional Chinese.
-			radioButton12.Checked = true;
+			radioButtonJapanese.Checked = true;
 			break;
 		case ViewRangerLanguage.CHINESE_TRADITIONAL:
-			radioButton11.Checked = true;
+			radioButtonChineseTraditional.Checked = true;
 			break;
 		}
 		IsInitialised = true;
@@ -124,97 +124,97 @@ public class ChooseLanguage : Form
 	/// keeps only the new selection. Switching from English to French fires this handler
 	/// (unchecked, ignored) and the French one (recorded).
 	/// </summary>
-	private void radioButton1_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonEnglish_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton1.Checked && IsInitialised)
+		if (radioButtonEnglish.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.ENGLISH;
 		}
 	}
 
-	private void radioButton2_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonHungarian_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton2.Checked && IsInitialised)
+		if (radioButtonHungarian.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.HUNGARIAN;
 		}
 	}
 
-	private void radioButton3_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonUkrainian_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton3.Checked && IsInitialised)
+		if (radioButtonUkrainian.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.UKRAINIAN;
 		}
 	}
 
-	private void radioButton4_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonFrench_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton4.Checked && IsInitialised)
+		if (radioButtonFrench.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.FRENCH;
 		}
 	}
 
-	private void radioButton5_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonGerman_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton5.Checked && IsInitialised)
+		if (radioButtonGerman.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.GERMAN;
 		}
 	}
 
-	private void radioButton6_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonRussian_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton6.Checked && IsInitialised)
+		if (radioButtonRussian.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.RUSSIAN;
 		}
 	}
 
-	private void radioButton7_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonSpanish_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton7.Checked && IsInitialised)
+		if (radioButtonSpanish.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.SPANISH;
 		}
 	}
 
-	private void radioButton8_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonChineseMandarin_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton8.Checked && IsInitialised)
+		if (radioButtonChineseMandarin.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.CHINESE_MANDARIN;
 		}
 	}
 
-	private void radioButton9_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonItalian_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton9.Checked && IsInitialised)
+		if (radioButtonItalian.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.ITALIAN;
 		}
 	}
 
-	private void radioButton10_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonBelarusian_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton10.Checked && IsInitialised)
+		if (radioButtonBelarusian.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.BELARUSIAN;
 		}
 	}
 
-	private void radioButton12_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonJapanese_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton12.Checked && IsInitialised)
+		if (radioButtonJapanese.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.JAPANESE;
 		}
 	}
 
-	private void radioButton11_CheckedChanged(object sender, EventArgs e)
+	private void radioButtonChineseTraditional_CheckedChanged(object sender, EventArgs e)
 	{
-		if (radioButton11.Checked && IsInitialised)
+		if (radioButtonChineseTraditional.Checked && IsInitialised)
 		{
 			NewSetLanguage = ViewRangerLanguage.CHINESE_TRADITIONAL;
 		}
@@ -252,114 +252,114 @@ public class ChooseLanguage : Form
 	}
 
 	/// <summary>
-	/// All twelve radio buttons sit inside groupBox1, so checking one unchecks the others; their
-	/// texts and layout come from the form's resources.
+	/// All twelve radio buttons sit inside groupBoxLanguages, so checking one unchecks the
+	/// others; their texts and layout come from the form's resources.
 	/// </summary>
 	private void InitializeComponent()
 	{
 		ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(ChooseLanguage));
-		radioButton1 = new RadioButton();
-		radioButton2 = new RadioButton();
-		button1 = new Button();
-		groupBox1 = new GroupBox();
-		radioButton12 = new RadioButton();
-		radioButton11 = new RadioButton();
-		radioButton10 = new RadioButton();
-		radioButton9 = new RadioButton();
-		radioButton8 = new RadioButton();
-		radioButton7 = new RadioButton();
-		radioButton6 = new RadioButton();
-		radioButton5 = new RadioButton();
-		radioButton4 = new RadioButton();
-		radioButton3 = new RadioButton();
-		((Control)(object)groupBox1).SuspendLayout();
-		((Control)(object)this).SuspendLayout();
-		componentResourceManager.ApplyResources(radioButton1, "radioButton1");
-		((Control)(object)radioButton1).Name = "radioButton1";
-		radioButton1.TabStop = true;
-		((ButtonBase)radioButton1).UseVisualStyleBackColor = true;
-		radioButton1.CheckedChanged += radioButton1_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton2, "radioButton2");
-		((Control)(object)radioButton2).Name = "radioButton2";
-		radioButton2.TabStop = true;
-		((ButtonBase)radioButton2).UseVisualStyleBackColor = true;
-		radioButton2.CheckedChanged += radioButton2_CheckedChanged;
-		componentResourceManager.ApplyResources(button1, "button1");
-		((Control)(object)button1).Name = "button1";
-		((ButtonBase)button1).UseVisualStyleBackColor = true;
-		((Control)(object)button1).Click += buttonOK_Click;
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton12);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton11);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton10);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton9);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton8);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton7);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton6);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton5);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton4);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton3);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton2);
-		((Control)(object)groupBox1).Controls.Add((Control)(object)radioButton1);
-		componentResourceManager.ApplyResources(groupBox1, "groupBox1");
-		((Control)(object)groupBox1).Name = "groupBox1";
-		groupBox1.TabStop = false;
-		componentResourceManager.ApplyResources(radioButton12, "radioButton12");
-		((Control)(object)radioButton12).Name = "radioButton12";
-		radioButton12.TabStop = true;
-		((ButtonBase)radioButton12).UseVisualStyleBackColor = true;
-		radioButton12.CheckedChanged += radioButton12_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton11, "radioButton11");
-		((Control)(object)radioButton11).Name = "radioButton11";
-		radioButton11.TabStop = true;
-		((ButtonBase)radioButton11).UseVisualStyleBackColor = true;
-		radioButton11.CheckedChanged += radioButton11_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton10, "radioButton10");
-		((Control)(object)radioButton10).Name = "radioButton10";
-		radioButton10.TabStop = true;
-		((ButtonBase)radioButton10).UseVisualStyleBackColor = true;
-		radioButton10.CheckedChanged += radioButton10_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton9, "radioButton9");
-		((Control)(object)radioButton9).Name = "radioButton9";
-		radioButton9.TabStop = true;
-		((ButtonBase)radioButton9).UseVisualStyleBackColor = true;
-		radioButton9.CheckedChanged += radioButton9_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton8, "radioButton8");
-		((Control)(object)radioButton8).Name = "radioButton8";
-		radioButton8.TabStop = true;
-		((ButtonBase)radioButton8).UseVisualStyleBackColor = true;
-		radioButton8.CheckedChanged += radioButton8_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton7, "radioButton7");
-		((Control)(object)radioButton7).Name = "radioButton7";
-		radioButton7.TabStop = true;
-		((ButtonBase)radioButton7).UseVisualStyleBackColor = true;
-		radioButton7.CheckedChanged += radioButton7_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton6, "radioButton6");
-		((Control)(object)radioButton6).Name = "radioButton6";
-		radioButton6.TabStop = true;
-		((ButtonBase)radioButton6).UseVisualStyleBackColor = true;
-		radioButton6.CheckedChanged += radioButton6_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton5, "radioButton5");
-		((Control)(object)radioButton5).Name = "radioButton5";
-		radioButton5.TabStop = true;
-		((ButtonBase)radioButton5).UseVisualStyleBackColor = true;
-		radioButton5.CheckedChanged += radioButton5_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton4, "radioButton4");
-		((Control)(object)radioButton4).Name = "radioButton4";
-		radioButton4.TabStop = true;
-		((ButtonBase)radioButton4).UseVisualStyleBackColor = true;
-		radioButton4.CheckedChanged += radioButton4_CheckedChanged;
-		componentResourceManager.ApplyResources(radioButton3, "radioButton3");
-		((Control)(object)radioButton3).Name = "radioButton3";
-		radioButton3.TabStop = true;
-		((ButtonBase)radioButton3).UseVisualStyleBackColor = true;
-		radioButton3.CheckedChanged += radioButton3_CheckedChanged;
+		radioButtonEnglish = new RadioButton();
+		radioButtonHungarian = new RadioButton();
+		buttonOK = new Button();
+		groupBoxLanguages = new GroupBox();
+		radioButtonJapanese = new RadioButton();
+		radioButtonChineseTraditional = new RadioButton();
+		radioButtonBelarusian = new RadioButton();
+		radioButtonItalian = new RadioButton();
+		radioButtonChineseMandarin = new RadioButton();
+		radioButtonSpanish = new RadioButton();
+		radioButtonRussian = new RadioButton();
+		radioButtonGerman = new RadioButton();
+		radioButtonFrench = new RadioButton();
+		radioButtonUkrainian = new RadioButton();
+		groupBoxLanguages.SuspendLayout();
+		SuspendLayout();
+		componentResourceManager.ApplyResources(radioButtonEnglish, "radioButton1");
+		radioButtonEnglish.Name = "radioButton1";
+		radioButtonEnglish.TabStop = true;
+		radioButtonEnglish.UseVisualStyleBackColor = true;
+		radioButtonEnglish.CheckedChanged += radioButtonEnglish_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonHungarian, "radioButton2");
+		radioButtonHungarian.Name = "radioButton2";
+		radioButtonHungarian.TabStop = true;
+		radioButtonHungarian.UseVisualStyleBackColor = true;
+		radioButtonHungarian.CheckedChanged += radioButtonHungarian_CheckedChanged;
+		componentResourceManager.ApplyResources(buttonOK, "button1");
+		buttonOK.Name = "button1";
+		buttonOK.UseVisualStyleBackColor = true;
+		buttonOK.Click += buttonOK_Click;
+		groupBoxLanguages.Controls.Add(radioButtonJapanese);
+		groupBoxLanguages.Controls.Add(radioButtonChineseTraditional);
+		groupBoxLanguages.Controls.Add(radioButtonBelarusian);
+		groupBoxLanguages.Controls.Add(radioButtonItalian);
+		groupBoxLanguages.Controls.Add(radioButtonChineseMandarin);
+		groupBoxLanguages.Controls.Add(radioButtonSpanish);
+		groupBoxLanguages.Controls.Add(radioButtonRussian);
+		groupBoxLanguages.Controls.Add(radioButtonGerman);
+		groupBoxLanguages.Controls.Add(radioButtonFrench);
+		groupBoxLanguages.Controls.Add(radioButtonUkrainian);
+		groupBoxLanguages.Controls.Add(radioButtonHungarian);
+		groupBoxLanguages.Controls.Add(radioButtonEnglish);
+		componentResourceManager.ApplyResources(groupBoxLanguages, "groupBox1");
+		groupBoxLanguages.Name = "groupBox1";
+		groupBoxLanguages.TabStop = false;
+		componentResourceManager.ApplyResources(radioButtonJapanese, "radioButton12");
+		radioButtonJapanese.Name = "radioButton12";
+		radioButtonJapanese.TabStop = true;
+		radioButtonJapanese.UseVisualStyleBackColor = true;
+		radioButtonJapanese.CheckedChanged += radioButtonJapanese_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonChineseTraditional, "radioButton11");
+		radioButtonChineseTraditional.Name = "radioButton11";
+		radioButtonChineseTraditional.TabStop = true;
+		radioButtonChineseTraditional.UseVisualStyleBackColor = true;
+		radioButtonChineseTraditional.CheckedChanged += radioButtonChineseTraditional_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonBelarusian, "radioButton10");
+		radioButtonBelarusian.Name = "radioButton10";
+		radioButtonBelarusian.TabStop = true;
+		radioButtonBelarusian.UseVisualStyleBackColor = true;
+		radioButtonBelarusian.CheckedChanged += radioButtonBelarusian_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonItalian, "radioButton9");
+		radioButtonItalian.Name = "radioButton9";
+		radioButtonItalian.TabStop = true;
+		radioButtonItalian.UseVisualStyleBackColor = true;
+		radioButtonItalian.CheckedChanged += radioButtonItalian_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonChineseMandarin, "radioButton8");
+		radioButtonChineseMandarin.Name = "radioButton8";
+		radioButtonChineseMandarin.TabStop = true;
+		radioButtonChineseMandarin.UseVisualStyleBackColor = true;
+		radioButtonChineseMandarin.CheckedChanged += radioButtonChineseMandarin_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonSpanish, "radioButton7");
+		radioButtonSpanish.Name = "radioButton7";
+		radioButtonSpanish.TabStop = true;
+		radioButtonSpanish.UseVisualStyleBackColor = true;
+		radioButtonSpanish.CheckedChanged += radioButtonSpanish_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonRussian, "radioButton6");
+		radioButtonRussian.Name = "radioButton6";
+		radioButtonRussian.TabStop = true;
+		radioButtonRussian.UseVisualStyleBackColor = true;
+		radioButtonRussian.CheckedChanged += radioButtonRussian_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonGerman, "radioButton5");
+		radioButtonGerman.Name = "radioButton5";
+		radioButtonGerman.TabStop = true;
+		radioButtonGerman.UseVisualStyleBackColor = true;
+		radioButtonGerman.CheckedChanged += radioButtonGerman_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonFrench, "radioButton4");
+		radioButtonFrench.Name = "radioButton4";
+		radioButtonFrench.TabStop = true;
+		radioButtonFrench.UseVisualStyleBackColor = true;
+		radioButtonFrench.CheckedChanged += radioButtonFrench_CheckedChanged;
+		componentResourceManager.ApplyResources(radioButtonUkrainian, "radioButton3");
+		radioButtonUkrainian.Name = "radioButton3";
+		radioButtonUkrainian.TabStop = true;
+		radioButtonUkrainian.UseVisualStyleBackColor = true;
+		radioButtonUkrainian.CheckedChanged += radioButtonUkrainian_CheckedChanged;
 		componentResourceManager.ApplyResources(this, "$this");
-		((Form)(object)this).AutoScaleMode = AutoScaleMode.Font;
-		((Control)(object)this).Controls.Add((Control)(object)groupBox1);
-		((Control)(object)this).Controls.Add((Control)(object)button1);
-		((Control)(object)this).Name = "ChooseLanguage";
-		((Control)(object)groupBox1).ResumeLayout(false);
-		((Control)(object)groupBox1).PerformLayout();
-		((Control)(object)this).ResumeLayout(false);
+		AutoScaleMode = AutoScaleMode.Font;
+		Controls.Add(groupBoxLanguages);
+		Controls.Add(buttonOK);
+		Name = "ChooseLanguage";
+		groupBoxLanguages.ResumeLayout(false);
+		groupBoxLanguages.PerformLayout();
+		ResumeLayout(false);
 	}
 }
