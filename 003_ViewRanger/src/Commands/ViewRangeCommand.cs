@@ -34,7 +34,7 @@ namespace ViewRanger.Commands
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            ViewRangerLog.Normal("[ViewRanger][Command] Execute entered.");
+            ViewRangerLog.Normal($"{LogPrefix} Execute entered.");
 
             UIDocument uiDocument = commandData.Application.ActiveUIDocument;
             if (uiDocument == null)

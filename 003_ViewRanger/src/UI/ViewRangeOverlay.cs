@@ -146,7 +146,7 @@ namespace ViewRanger.UI;
                 }
             }
 
-            ViewRangerLog.Debug("[ViewRanger][Overlay] CommitFocusedValue: no value box has keyboard focus.");
+            ViewRangerLog.Debug($"{LogPrefix} CommitFocusedValue: no value box has keyboard focus.");
         }
 
         /// <summary>

@@ -310,7 +310,7 @@ namespace ViewRanger.UI
             Uri uri = e.Uri ?? ViewSyncProductLink?.NavigateUri;
             if (uri == null)
             {
-                ViewRangerLog.Error("[ViewRanger][Dialog] ViewSync product link has no URI.");
+                ViewRangerLog.Error($"{LogPrefix} ViewSync product link has no URI.");
                 return;
             }
 
@@ -322,7 +322,7 @@ namespace ViewRanger.UI
                     UseShellExecute = true
                 });
                 ViewRangerLog.Normal(
-                    "[ViewRanger][Dialog] Opened ViewSync product page: " + uri.AbsoluteUri);
+                    $"{LogPrefix} Opened ViewSync product page: " + uri.AbsoluteUri);
             }
             catch (Exception ex)
             {
@@ -532,7 +532,7 @@ namespace ViewRanger.UI
             var request = new ApplyRequest(delta, targetIds, _currentView?.Name);
             _applyHandler.Enqueue(request);
             _applyEvent.Raise();
-            ViewRangerLog.Debug("[ViewRanger][Dialog] External event raised; apply will run on Revit's next idle.");
+            ViewRangerLog.Debug($"{LogPrefix} External event raised; apply will run on Revit's next idle.");
 
             // Sync the baseline to what we just typed so a second click without edits is a no-op.
             _sourceOriginalEdit = _currentEdit.Clone();
@@ -540,21 +540,21 @@ namespace ViewRanger.UI
 
         private void OnApplyHandlerApplied()
         {
-            ViewRangerLog.Debug("[ViewRanger][Dialog] Applied event received from apply handler.");
+            ViewRangerLog.Debug($"{LogPrefix} Applied event received from apply handler.");
             if (_currentView == null)
             {
-                ViewRangerLog.Info("[ViewRanger][Dialog] Applied event ignored; no current view to refresh.");
+                ViewRangerLog.Info($"{LogPrefix} Applied event ignored; no current view to refresh.");
                 return;
             }
 
             ViewRangerLog.Debug(
-                "[ViewRanger][Dialog] Apply committed; refreshing '" + _currentView.Name + "' from the model.");
+                $"{LogPrefix} Apply committed; refreshing '" + _currentView.Name + "' from the model.");
             LoadView(_currentView);
         }
 
         private void OnDoneClicked(object sender, RoutedEventArgs e)
         {
-            ViewRangerLog.Normal("[ViewRanger][Dialog] Done clicked; closing editor.");
+            ViewRangerLog.Normal($"{LogPrefix} Done clicked; closing editor.");
             Close();
         }
 
@@ -566,7 +566,7 @@ namespace ViewRanger.UI
             // instance. Detach our handler the moment we close to avoid double-firing if the
             // user reopens quickly.
             _applyHandler.Applied -= OnApplyHandlerApplied;
-            ViewRangerLog.Normal("[ViewRanger][Dialog] Editor closed; unsubscribed from apply handler.");
+            ViewRangerLog.Normal($"{LogPrefix} Editor closed; unsubscribed from apply handler.");
 
             PersistWindowBounds();
         }
@@ -588,7 +588,7 @@ namespace ViewRanger.UI
             if (!IsPlacementOnScreen(left, top, width, height))
             {
                 ViewRangerLog.Info(
-                    "[ViewRanger][Dialog] Saved window placement is off-screen; using default placement.");
+                    $"{LogPrefix} Saved window placement is off-screen; using default placement.");
                 return;
             }
 
@@ -665,7 +665,7 @@ namespace ViewRanger.UI
             }
 
             ViewRangerLog.Debug(
-                "[ViewRanger][Dialog] Selected target views: [" +
+                $"{LogPrefix} Selected target views: [" +
                 string.Join(", ", selected.Where(view => view != null).Select(view => view.Name)) + "].");
             return selected;
         }

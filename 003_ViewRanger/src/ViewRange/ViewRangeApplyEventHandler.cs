@@ -60,13 +60,13 @@ namespace ViewRanger.ViewRange
 
         public void Execute(UIApplication app)
         {
-            ViewRangerLog.Normal("[ViewRanger][ApplyHandler] External event Execute invoked on Revit idle.");
+            ViewRangerLog.Normal($"{LogPrefix} External event Execute invoked on Revit idle.");
 
             Document document = Document ?? (app != null ? app.ActiveUIDocument?.Document : null);
 
             if (document == null)
             {
-                ViewRangerLog.Error("[ViewRanger][ApplyHandler] Execute called with no document; discarding queue.");
+                ViewRangerLog.Error($"{LogPrefix} Execute called with no document; discarding queue.");
                 ClearQueue();
                 return;
             }
@@ -105,7 +105,7 @@ namespace ViewRanger.ViewRange
 
             if (requestsProcessed == 0)
             {
-                ViewRangerLog.Debug("[ViewRanger][ApplyHandler] Execute ran with an empty queue.");
+                ViewRangerLog.Debug($"{LogPrefix} Execute ran with an empty queue.");
                 return;
             }
 
