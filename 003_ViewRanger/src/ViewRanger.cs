@@ -108,8 +108,8 @@ namespace ViewRanger
         /// <summary>Called by Revit when the add-in is loaded. Sets up the ribbon and licensing.</summary>
         public Result OnStartup(UIControlledApplication application)
         {
-            _appPath = System.IO.Path.GetDirectoryName(typeof(ViewRanger).Assembly.Location);
-            _appDll = System.IO.Path.Combine(_appPath, "ViewRanger.dll");
+            _appPath = Path.GetDirectoryName(typeof(ViewRanger).Assembly.Location);
+            _appDll = Path.Combine(_appPath, "ViewRanger.dll");
             AppDomain.CurrentDomain.AssemblyResolve += ResolveAssemblyBesideAddIn;
 
             InitializeLogging();
@@ -181,9 +181,9 @@ namespace ViewRanger
 
                 // Log the assembly build so deployment mismatches (stale DLL, wrong path)
                 // are immediately visible.
-                string asmPath = typeof(global::ViewRanger.ViewRanger).Assembly.Location;
+                string asmPath = typeof(ViewRanger).Assembly.Location;
                 string fileVersion = FileVersionInfo.GetVersionInfo(asmPath).FileVersion;
-                DateTime lastWrite = System.IO.File.GetLastWriteTime(asmPath);
+                DateTime lastWrite = File.GetLastWriteTime(asmPath);
                 ViewRangerLog.Normal(
                     $"[ViewRanger] Assembly='{asmPath}', FileVersion={fileVersion}, " +
                     $"Built={lastWrite:yyyy-MM-dd HH:mm:ss}.");
@@ -452,7 +452,7 @@ namespace ViewRanger
         {
             try
             {
-                string value = UI.ViewRangerResources.ResourceManager.GetString(resourceKey);
+                string value = ViewRangerResources.ResourceManager.GetString(resourceKey);
                 if (!string.IsNullOrWhiteSpace(value)) return value;
             }
             catch (Exception ex)

@@ -9,21 +9,21 @@ namespace ViewRanger.Commands
     [Transaction(TransactionMode.Manual)]
     public class ChooseLanguage_Command : IExternalCommand
     {
-        public Autodesk.Revit.UI.Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            ChooseLanguage objChooseLanguage = new ChooseLanguage();
-            objChooseLanguage.ShowDialog();
-            if (objChooseLanguage.WasChanged)
+            ChooseLanguage chooseLanguage = new ChooseLanguage();
+            chooseLanguage.ShowDialog();
+            if (chooseLanguage.WasChanged)
             {
-                string Path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                string userAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
                 ViewRangerSettingsStorage viewRangerSettingsStorage = new ViewRangerSettingsStorage();
-                viewRangerSettingsStorage.Load(Path);
+                viewRangerSettingsStorage.Load(userAppDataPath);
                 viewRangerSettingsStorage.SavedLanguage = TextLibrary.SelectedLanguage;
-                viewRangerSettingsStorage.Save(Path);
+                viewRangerSettingsStorage.Save(userAppDataPath);
             }
 
-            return Autodesk.Revit.UI.Result.Succeeded;
+            return Result.Succeeded;
         }
     }
 }
