@@ -102,8 +102,7 @@ namespace ViewRanger
                 AppendDouble(root, WindowWidthElementName, WindowWidth);
                 AppendDouble(root, WindowHeightElementName, WindowHeight);
 
-                XDocument document = new XDocument(root);
-                document.Save(filePath);
+                new XDocument(root).Save(filePath);
 
                 ViewRangerLog.Info(
                     $"{LogPrefix} Saved settings. Language={SavedLanguage}, HasWindowBounds={HasWindowBounds}.");

@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ViewRanger;
 using ViewRanger.ViewRange;
 
 namespace ViewRanger.UI;
@@ -403,8 +402,7 @@ namespace ViewRanger.UI;
                 return;
             }
 
-            double elevation;
-            if (!TryParseElevation(box.Text, out elevation))
+            if (!TryParseElevation(box.Text, out double elevation))
             {
                 ViewRangerLog.Info($"{LogPrefix} CommitValue {kind}: could not parse '{box.Text}'; restoring {plane.Elevation:F4} ft.");
                 UpdateValueBoxText(plane, plane.Elevation);

@@ -209,15 +209,14 @@ namespace ViewRanger.UI
 
             if (ViewSyncProductLink != null)
             {
-                string raw = DefaultViewSyncProductUrl;
                 try
                 {
-                    ViewSyncProductLink.NavigateUri = new Uri(raw.Trim(), UriKind.Absolute);
+                    ViewSyncProductLink.NavigateUri = new Uri(DefaultViewSyncProductUrl.Trim(), UriKind.Absolute);
                 }
                 catch (Exception ex)
                 {
                     ViewRangerLog.Error(
-                        $"{LogPrefix} Invalid ViewSync product URL '{raw}': {ex.Message}");
+                        $"{LogPrefix} Invalid ViewSync product URL '{DefaultViewSyncProductUrl}': {ex.Message}");
                     ViewSyncProductLink.NavigateUri = new Uri(
                         DefaultViewSyncProductUrl,
                         UriKind.Absolute);

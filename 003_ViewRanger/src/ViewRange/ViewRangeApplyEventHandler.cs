@@ -45,8 +45,7 @@ namespace ViewRanger.ViewRange
         public void ClearQueue()
         {
             int cleared = 0;
-            ApplyRequest ignored;
-            while (_queue.TryDequeue(out ignored))
+            while (_queue.TryDequeue(out _))
             {
                 cleared++;
             }
@@ -75,8 +74,7 @@ namespace ViewRanger.ViewRange
             int viewsChanged = 0;
             List<string> aggregatedSkipped = new List<string>();
 
-            ApplyRequest request;
-            while (_queue.TryDequeue(out request))
+            while (_queue.TryDequeue(out ApplyRequest request))
             {
                 requestsProcessed++;
 
@@ -84,13 +82,12 @@ namespace ViewRanger.ViewRange
                 ViewRangerLog.Info(
                     $"{LogPrefix} Processing request {requestsProcessed} from '{request.SourceViewName}': {views.Count} target view(s), delta Top={request.Delta.TopDelta:F4}, Cut={request.Delta.CutDelta:F4}, Bottom={request.Delta.BottomDelta:F4}, ViewDepth={request.Delta.ViewDepthDelta:F4}.");
 
-                IList<string> skipped;
                 int changedThisRequest = _service.ApplyViewRangeDeltaToMany(
                     document,
                     views,
                     request.Delta,
                     TransactionName,
-                    out skipped);
+                    out IList<string> skipped);
 
                 viewsChanged += changedThisRequest;
                 if (skipped != null)

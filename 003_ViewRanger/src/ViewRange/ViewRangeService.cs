@@ -226,15 +226,13 @@ namespace ViewRanger.ViewRange
         {
             if (doc == null) return new List<ViewPlan>();
 
-            List<ViewPlan> views = new FilteredElementCollector(doc)
+            return new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewPlan))
                 .Cast<ViewPlan>()
                 .Where(view => !view.IsTemplate && IsViewRangeCapable(view))
                 .OrderBy(view => view.GenLevel != null ? view.GenLevel.ProjectElevation : double.MinValue)
                 .ThenBy(view => view.Name)
                 .ToList();
-
-            return views;
         }
 
         /// <summary>
