@@ -201,7 +201,7 @@ namespace ViewRanger.ViewRange
                 options.Add(new SnapIncrementDefinition("1/8\"", 1.0 / 96.0, false));
                 options.Add(new SnapIncrementDefinition("1/4\"", 1.0 / 48.0, false));
                 options.Add(new SnapIncrementDefinition("1/2\"", 1.0 / 24.0, false));
-                options.Add(new SnapIncrementDefinition("1\"", 1.0 / 12.0, false));
+                options.Add(new SnapIncrementDefinition("1\"", 1.0 / InchesPerFoot, false));
                 options.Add(new SnapIncrementDefinition("3\" (1/4')", 0.25, true));
                 options.Add(new SnapIncrementDefinition("6\" (1/2')", 0.5, false));
                 options.Add(new SnapIncrementDefinition("1'-0\"", 1.0, false));
