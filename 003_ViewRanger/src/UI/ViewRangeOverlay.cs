@@ -393,10 +393,7 @@ namespace ViewRanger.UI;
             }
 
             PlaneVisual plane = _planes[kind];
-            string shownText = _lengthUnits != null
-                ? _lengthUnits.FormatLength(plane.Elevation, forEditing: true)
-                : plane.Elevation.ToString("F4", CultureInfo.CurrentCulture);
-            if (box.Text == shownText)
+            if (box.Text == FormatValueBoxText(plane.Elevation))
             {
                 // Unedited: re-parsing the rounded text would move the plane.
                 return;
@@ -439,14 +436,19 @@ namespace ViewRanger.UI;
             _suppressValueEvents = true;
             try
             {
-                plane.ValueBox.Text = _lengthUnits != null
-                    ? _lengthUnits.FormatLength(elevation, forEditing: true)
-                    : elevation.ToString("F4", CultureInfo.CurrentCulture);
+                plane.ValueBox.Text = FormatValueBoxText(elevation);
             }
             finally
             {
                 _suppressValueEvents = false;
             }
+        }
+
+        private string FormatValueBoxText(double elevation)
+        {
+            return _lengthUnits != null
+                ? _lengthUnits.FormatLength(elevation, forEditing: true)
+                : elevation.ToString("F4", CultureInfo.CurrentCulture);
         }
 
         private void OnHandleDragDelta(ViewRangePlaneKind kind, DragDeltaEventArgs args)
